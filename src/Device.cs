@@ -1,0 +1,29 @@
+using System;
+using UPNPLib;
+
+namespace Mivotro.UPnP
+{
+    /// <summary>
+    /// A hosted device: its type, a unique name, and a path relative to the host's BaseLocation.
+    /// </summary>
+    public class Device : IDisposable
+    {
+        public string ServiceType { get; set; }
+        public string UniqueServiceName { get; set; }
+        public string Location { get; set; }
+
+        public Device(string serviceType)
+        {
+            Random random = new Random();
+            // The suffix is four hex digits from 0 to FFFE. Devices built at nearly the same time
+            // can get the same Random seed, so they can get the same name.
+            string guid = "mivotro/dlna/" + random.Next(0xFFFF).ToString("X4");
+
+            this.ServiceType = serviceType; //Example: "urn:schemas-upnp-org:device:MediaServer:2"
+            this.UniqueServiceName = "urn:" + guid;
+            this.Location = guid + "/";
+        }
+        ~Device() { Dispose(); }
+        public void Dispose() { }
+    }
+}
