@@ -77,7 +77,7 @@ namespace Mivotro.UPnP
 
             // The version is written only when it is above 0.9, so parsing and then printing keeps
             // the form of the start line.
-            request.AppendLine(this.Command + " " + this.Uri + (this.Version > 0.9 ? " HTTP/" + this.Version.ToString(".1F") : ""));
+            request.AppendLine(this.Command + " " + this.Uri + (this.Version > 0.9 ? " HTTP/" + this.Version.ToString("F1") : ""));
             foreach (var header in this.Headers) { request.AppendLine(header.Key + ": \"" + header.Value + "\""); }
             request.AppendLine();
             request.Append(this.Body);
