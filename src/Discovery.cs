@@ -33,6 +33,7 @@ namespace Mivotro.UPnP
             // The 0 is passed through unchanged as the finder's flags argument.
             foreach (UPNPLib.IUPnPDevice device in deviceFinder.FindByType(this.DeviceType, 0)) {
                 Console.WriteLine(DateTime.Now.ToLongTimeString() + " D < " + this.DeviceType + ": " + device.FriendlyName + " [" + device.Description + "]");
+                this._Locations.Add(((UPNPLib.IUPnPDeviceDocumentAccess)device).GetDocumentURL());
             }
         }
     }
