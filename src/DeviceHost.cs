@@ -75,8 +75,11 @@ namespace Mivotro.UPnP
 
             // Byebye is sent for each device before it is disposed, so listeners drop it from
             // their caches.
-            foreach (Device device in this.Devices) { this.Advertise(DeviceAdvertType.Byebye, device); device.Dispose(); }
-            _Devices.RemoveAll(d => true);
+            lock (_Devices)
+            {
+                foreach (Device device in this.Devices) { this.Advertise(DeviceAdvertType.Byebye, device); device.Dispose(); }
+                _Devices.RemoveAll(d => true);
+            }
         }
 
         /// <summary>
@@ -106,8 +109,10 @@ namespace Mivotro.UPnP
                         // Only ssdp:discover searches get answers, and only for devices whose type
                         // equals ST ignoring case. A search for ssdp:all therefore gets no reply.
                         if (man.ToUpperInvariant() == "SSDP:DISCOVER") {
-                            foreach (Device device in this.Devices) {
-                                if (device.ServiceType.ToUpperInvariant() == st.ToUpperInvariant()) { this.ReplyTo(device, endpoint); }
+                            lock (_Devices) {
+                                foreach (Device device in this.Devices) {
+                                    if (device.ServiceType.ToUpperInvariant() == st.ToUpperInvariant()) { this.ReplyTo(device, endpoint); }
+                                }
                             }
                         }
                     }
@@ -184,7 +189,7 @@ namespace Mivotro.UPnP
         {
             while (true)
             {
-                foreach (Device device in _Devices) { Advertise(DeviceAdvertType.Alive, device); }
+                lock (_Devices) { foreach (Device device in _Devices) { Advertise(DeviceAdvertType.Alive, device); } }
 
                 Thread.Sleep(900 * 1000);
             }
@@ -218,17 +223,23 @@ namespace Mivotro.UPnP
         {
             // A device can be added only once, so it gets exactly one Alive announcement on entry
             // and one Byebye on removal.
-            if (_Devices.Contains(device)) { throw new ArgumentException("Device is already in this DeviceHost.", "device"); }
-            _Devices.Add(device);
+            lock (_Devices)
+            {
+                if (_Devices.Contains(device)) { throw new ArgumentException("Device is already in this DeviceHost.", "device"); }
+                _Devices.Add(device);
+            }
             this.Advertise(DeviceAdvertType.Alive, device);
         }
 
         public void Remove(Device device)
         {
-            if (!_Devices.Contains(device)) { throw new ArgumentException("Device is not in this DeviceHost.", "device"); }
-            // Byebye is sent while the device is still listed, before it is removed.
-            this.Advertise(DeviceAdvertType.Byebye, device);
-            _Devices.Remove(device);
+            lock (_Devices)
+            {
+                if (!_Devices.Contains(device)) { throw new ArgumentException("Device is not in this DeviceHost.", "device"); }
+                // Byebye is sent while the device is still listed, before it is removed.
+                this.Advertise(DeviceAdvertType.Byebye, device);
+                _Devices.Remove(device);
+            }
         }
     }
 }

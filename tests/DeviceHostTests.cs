@@ -73,6 +73,28 @@ namespace Mivotro.UPnP.Tests
         }
 
         [Fact]
+        public void SearchesWhileDevicesComeAndGoLeaveTheListenerRunning()
+        {
+            using (new Log())
+            using (DeviceHost host = new DeviceHost())
+            using (UdpClient searcher = new UdpClient(0))
+            {
+                Thread listener = (Thread)typeof(DeviceHost).GetProperty("_ListenerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+                for (int i = 0; i < 20; i++) { host.Add(new Device(Type)); }
+                // The listener walks the device list for every search while Add and Remove change it.
+                for (int i = 0; i < 300; i++)
+                {
+                    Send(searcher, Search(Type));
+                    Device device = new Device(Type);
+                    host.Add(device);
+                    host.Remove(device);
+                }
+
+                Assert.False(listener.Join(1000));
+            }
+        }
+
+        [Fact]
         public void OtherTrafficIsLogged()
         {
             using (Log log = new Log())
