@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -55,7 +56,7 @@ namespace Mivotro.UPnP
             this.Uri = requestInfo[1];
             // Without an "HTTP/" token the version defaults to 0.9, e.g. "HTTP/1.1" gives 1.1.
             this.Version = requestInfo.Length > 2 && requestInfo[2].StartsWith("HTTP/", StringComparison.InvariantCultureIgnoreCase) ?
-                double.Parse(requestInfo[2].Substring(5)) : 0.9;
+                double.Parse(requestInfo[2].Substring(5), CultureInfo.InvariantCulture) : 0.9;
 
             this._Headers = new Dictionary<string, string>();
             foreach (string line in lines)
@@ -77,7 +78,7 @@ namespace Mivotro.UPnP
 
             // The version is written only when it is above 0.9, so parsing and then printing keeps
             // the form of the start line.
-            request.AppendLine(this.Command + " " + this.Uri + (this.Version > 0.9 ? " HTTP/" + this.Version.ToString("F1") : ""));
+            request.AppendLine(this.Command + " " + this.Uri + (this.Version > 0.9 ? " HTTP/" + this.Version.ToString("F1", CultureInfo.InvariantCulture) : ""));
             foreach (var header in this.Headers) { request.AppendLine(header.Key + ": \"" + header.Value + "\""); }
             request.AppendLine();
             request.Append(this.Body);

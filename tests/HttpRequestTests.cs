@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using Xunit;
 
 namespace Mivotro.UPnP.Tests
@@ -39,10 +41,15 @@ namespace Mivotro.UPnP.Tests
         [Fact]
         public void PrintsWhatParsesBackTheSame()
         {
+            // In a culture with a decimal comma, too, the version is read and written with a point.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             HttpRequest request = new HttpRequest(Search);
             string text = request.ToString();
             HttpRequest parsed = new HttpRequest(text);
+            Thread.CurrentThread.CurrentCulture = culture;
 
+            Assert.Equal(1.1, request.Version);
             Assert.StartsWith("M-SEARCH * HTTP/1.1" + Environment.NewLine, text);
             Assert.Equal(request.Command, parsed.Command);
             Assert.Equal(request.Uri, parsed.Uri);
