@@ -35,7 +35,7 @@ namespace Mivotro.UPnP
         public HttpRequest(string request)
         {
             // Line endings become bare "\n"; the first blank line ends the head, and everything
-            // after it is the body.
+            // after it is the body. Without a blank line all of it is the head and the body is empty.
             string content = request.Replace("\r\n", "\n");
             
             string head = content;
@@ -44,6 +44,7 @@ namespace Mivotro.UPnP
                 head = content.Substring(0, content.IndexOf("\n\n"));
                 content = content.Substring(content.IndexOf("\n\n") + 2);
             }
+            else { content = string.Empty; }
 
             string[] lines = head.Split('\n');
 

@@ -21,6 +21,7 @@ namespace Mivotro.UPnP.Tests
             Assert.Equal(new Dictionary<string, string> { { "HOST", "239.255.255.250:1900" }, { "MAN", "ssdp:discover" }, { "ST", "urn:test:device:Light:1" } },
                 request.Headers);
             Assert.Equal("the body", request.Body);
+            Assert.Equal("", new HttpRequest("GET /light HTTP/1.1\r\nHost: 127.0.0.1").Body);
         }
 
         [Fact]
