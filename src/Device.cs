@@ -14,9 +14,11 @@ namespace Mivotro.UPnP
 
         public Device(string serviceType)
         {
-            Random random = new Random();
-            // The suffix is four hex digits from 0 to FFFE. Devices built at nearly the same time
-            // can get the same Random seed, so they can get the same name.
+            // A fresh seed for each device, as a time seed repeats for devices built at nearly the
+            // same time.
+            Random random = new Random(Guid.NewGuid().GetHashCode());
+            // The suffix is four hex digits from 0 to FFFE, so two devices can still get the same
+            // name by chance.
             string guid = "mivotro/dlna/" + random.Next(0xFFFF).ToString("X4");
 
             this.ServiceType = serviceType; //Example: "urn:schemas-upnp-org:device:MediaServer:2"
