@@ -156,7 +156,7 @@ namespace Mivotro.UPnP
                     "ST: " + device.ServiceType + "\r\n" +
                     "USN: " + device.UniqueServiceName + "\r\n" +
                     "Location: " + this.BaseLocation + device.Location + "\r\n" +
-                    "Cache-Control: max-age=900" + "\r\n\r\n"
+                    "Cache-Control: max-age=1800" + "\r\n\r\n"
                 );
 
                 Console.WriteLine(DateTime.Now.ToLongTimeString() + " DH> Reply to " + endpoint + " for " + device.ServiceType + " " + device.UniqueServiceName
@@ -171,6 +171,7 @@ namespace Mivotro.UPnP
             // makes Accept throw.
             try { while (true) { new Thread(c => ServerClientThread(c as Socket)).Start(_Server.Accept()); } }
             catch (SocketException) { }
+            catch (ObjectDisposedException) { }
         }
 
         private void ServerClientThread(Socket client)
@@ -179,6 +180,7 @@ namespace Mivotro.UPnP
 
             client.Disconnect(false);
             do { } while (client.Connected);
+            client.Close();
         }
 
         /// <summary>
@@ -209,7 +211,7 @@ namespace Mivotro.UPnP
                     "NTS: ssdp:" + advertType.ToString().ToLower() + "\r\n" +
                     "USN: " + device.UniqueServiceName + "\r\n" +
                     "Location: " + this.BaseLocation + device.Location + "\r\n" +
-                    "Cache-Control: max-age=900" + "\r\n\r\n"
+                    "Cache-Control: max-age=1800" + "\r\n\r\n"
                 );
 
                 IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, 1900);

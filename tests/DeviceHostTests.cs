@@ -66,7 +66,7 @@ namespace Mivotro.UPnP.Tests
                 Assert.Equal(Type, parsed.Headers["ST"]);
                 Assert.Equal(device.UniqueServiceName, parsed.Headers["USN"]);
                 Assert.Equal(host.BaseLocation + device.Location, parsed.Headers["LOCATION"]);
-                Assert.Equal("max-age=900", parsed.Headers["CACHE-CONTROL"]);
+                Assert.Equal("max-age=1800", parsed.Headers["CACHE-CONTROL"]);
                 searcher.Client.ReceiveTimeout = 1000;
                 Assert.Throws<SocketException>(() => searcher.Receive(ref from));
             }
