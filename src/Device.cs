@@ -19,11 +19,11 @@ namespace Mivotro.UPnP
             Random random = new Random(Guid.NewGuid().GetHashCode());
             // The suffix is four hex digits from 0 to FFFE, so two devices can still get the same
             // name by chance.
-            string guid = "mivotro/dlna/" + random.Next(0xFFFF).ToString("X4");
+            string name = "mivotro/dlna/" + random.Next(0xFFFF).ToString("X4");
 
             this.ServiceType = serviceType; //Example: "urn:schemas-upnp-org:device:MediaServer:2"
-            this.UniqueServiceName = "urn:" + guid;
-            this.Location = guid + "/";
+            this.UniqueServiceName = "urn:" + name;
+            this.Location = name + "/";
         }
         ~Device() { Dispose(); }
         public void Dispose() { }
