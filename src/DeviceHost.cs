@@ -78,7 +78,7 @@ namespace Mivotro.UPnP
             lock (_Devices)
             {
                 foreach (Device device in this.Devices) { this.Advertise(DeviceAdvertType.Byebye, device); device.Dispose(); }
-                _Devices.RemoveAll(d => true);
+                _Devices.Clear();
             }
         }
 
