@@ -44,11 +44,16 @@ namespace Mivotro.UPnP.Tests
         {
             // In a culture with a decimal comma, too, the version is read and written with a point.
             CultureInfo culture = CultureInfo.CurrentCulture;
+            HttpRequest request, parsed;
+            string text;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-            HttpRequest request = new HttpRequest(Search);
-            string text = request.ToString();
-            HttpRequest parsed = new HttpRequest(text);
-            Thread.CurrentThread.CurrentCulture = culture;
+            try
+            {
+                request = new HttpRequest(Search);
+                text = request.ToString();
+                parsed = new HttpRequest(text);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
 
             Assert.Equal(1.1, request.Version);
             Assert.StartsWith("M-SEARCH * HTTP/1.1" + Environment.NewLine, text);
